@@ -26,7 +26,6 @@ namespace SydaRio.FdtContainer.DbAdapter
     }
 
     internal delegate byte[] DtmInstanceDataReader();
-    internal delegate void ProjectRecord2Disposing(ProjectRecord2 record);
 
     /// <summary>
     /// Enum to transmit the current project file state

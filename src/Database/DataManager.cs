@@ -45,7 +45,7 @@ namespace SydaRio.FdtContainer.DbAdapter.Database
         {
             get
             {
-                return OptionManager.GetInstance().ConnectionString;
+                return new SqlConnectionStringBuilder(OptionManager.GetInstance().ConnectionString) { AttachDBFilename = Path.GetFullPath(this.ProjectFileName) }.ConnectionString;
             }
         }
 

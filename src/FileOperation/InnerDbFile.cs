@@ -10,7 +10,6 @@ namespace SydaRio.FdtContainer.DbAdapter.FileOperation
     using System;
     using System.IO;
     using OEMFDTContainer.Runtime;
-    using OEMFDTContainer.Runtime.Callbacks.FileOperation;
 
     internal class InnerDbFile : IDbFile
     {

@@ -1,0 +1,170 @@
+namespace SydaRio.FdtContainer.DbAdapter.Tests
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Text;
+    using OEMFDTContainer.Runtime;
+    using OEMFDTContainer.Runtime.Callbacks;
+    using SydaRio.FdtContainer.DbAdapter.Exceptions;
+    using Xunit;
+
+    /// <summary>
+    /// Jobs 5, 6 and 7 on a record from CreateNewProjectRecord, which needs no project file.
+    /// </summary>
+    public class ProjectRecordTests
+    {
+        private readonly UserInformation _user = new UserInformation("alice");
+        private readonly UserInformation _other = new UserInformation("bob");
+
+        private IProjectRecord2 CreateRecord()
+        {
+            IDBAdapter2 adapter = new DBAdapter2("catalog/catalog.xml");
+            return adapter.CreateNewProjectRecord("Plant", _user);
+        }
+
+        private void Lock(IDBRecord2 record)
+        {
+            UserInformation lockedBy;
+            Assert.True(record.Lock(_user, out lockedBy));
+        }
+
+        [Fact]
+        public void ProjectDataIsSavedUnderTheLockAndRaisesTheRecordEvents()
+        {
+            var record = this.CreateRecord();
+            var events = new List<string>();
+            record.Events.Locked += (sender, user) => events.Add("locked " + user.UserName);
+            record.Events.Unlocked += (sender, user) => events.Add("unlocked " + user.UserName);
+            record.Events.DataChanged += (sender, user, data, info) => events.Add("changed " + user.UserName + " " + data + " " + info);
+
+            Assert.Throws<DataRecordNotLockedException>(() => record.SaveEngineeringData(new byte[] { 1 }));
+            Assert.Throws<DataRecordNotLockedException>(() => record.SaveCustomAttributes("<a/>"));
+
+            this.Lock(record);
+            record.SaveEngineeringData(Encoding.UTF8.GetBytes("data"));
+            record.SaveCustomAttributes("<attributes/>");
+            record.TriggerDataChangedEvent("what", "why");
+            record.Unlock();
+
+            Assert.Equal("data", Encoding.UTF8.GetString(record.LoadEngineeringData()));
+            Assert.Equal("<attributes/>", record.LoadCustomAttributes());
+            Assert.Equal(new[] { "locked alice", "changed alice  ", "changed alice  ", "changed alice what why", "unlocked alice" }, events);
+        }
+
+        [Fact]
+        public void ALockIsHeldByOneUserAndOnlyALockedRecordUnlocks()
+        {
+            var record = this.CreateRecord();
+            Assert.Throws<UnlockRecordException>(() => record.Unlock());
+
+            this.Lock(record);
+            UserInformation lockedBy;
+            Assert.False(record.Lock(_other, out lockedBy));
+            Assert.Same(_user, lockedBy);
+            Assert.True(record.IsLocked);
+
+            record.Unlock();
+            Assert.False(record.IsLocked);
+            Assert.True(record.Lock(_other, out lockedBy));
+            Assert.Null(lockedBy);
+        }
+
+        [Fact]
+        public void DtmsAreAddedFoundAndRemovedWithTheirData()
+        {
+            var table = this.CreateRecord().DTMTable;
+            var second = table.Add("b");
+            var first = table.Add("a");
+
+            Assert.Same(first, table["a"]);
+            Assert.Same(first, table[0]);
+            Assert.Same(second, table[1]);
+            Assert.Equal(2, table.Count());
+
+            Assert.Throws<DataRecordNotLockedException>(() => first.SaveEngineeringData(new byte[] { 1 }));
+            Assert.Throws<DataRecordNotLockedException>(() => first.SaveCustomAttributes("<dtm/>"));
+            this.Lock(first);
+            first.SaveEngineeringData(new byte[] { 1, 2 });
+            first.SaveCustomAttributes("<dtm/>");
+            Assert.Equal(new byte[] { 1, 2 }, first.LoadEngineeringData());
+            Assert.Equal("<dtm/>", first.LoadCustomAttributes());
+
+            Assert.Throws<RemoveLockedRecordException>(() => table.RemoveDTM("a"));
+            first.Unlock();
+            table.RemoveDTM("a");
+            Assert.Equal(1, table.Count());
+            Assert.Same(second, table[0]);
+        }
+
+        [Fact]
+        public void TheDtmTableRefusesDuplicateAndUnknownIds()
+        {
+            var table = this.CreateRecord().DTMTable;
+            table.Add("a");
+
+            Assert.Throws<AddDTMRecordException>(() => table.Add("a"));
+            Assert.Throws<Exceptions.KeyNotFoundException>(() => table["x"]);
+            Assert.Throws<Exceptions.IndexOutOfRangeException>(() => table[1]);
+            Assert.Throws<RemoveDTMRecordException>(() => table.RemoveDTM("x"));
+        }
+
+        [Fact]
+        public void InstanceDataKeepsAFormatIdAndKeyedRecordsUnderTheLock()
+        {
+            var instanceData = this.CreateRecord().DTMTable.Add("dtm").InstanceData;
+            var formatId = Guid.NewGuid();
+
+            Assert.Throws<DataRecordNotLockedException>(() => instanceData.FormatId = formatId);
+            Assert.Throws<DataRecordNotLockedException>(() => instanceData.AddRecord("DTM.xml"));
+
+            this.Lock(instanceData);
+            instanceData.FormatId = formatId;
+            var record = instanceData.AddRecord("DTM.xml");
+            record.WriteData(new byte[] { 7, 8 });
+            record.Descriptor = "<descriptor/>";
+            instanceData.AddRecord("A.bin");
+
+            Assert.Equal(formatId, instanceData.FormatId);
+            Assert.Same(record, instanceData["DTM.xml"]);
+            Assert.Same(record, instanceData[1]);
+            Assert.Equal(new byte[] { 7, 8 }, instanceData["DTM.xml"].ReadData());
+            Assert.Equal("<descriptor/>", record.Descriptor);
+
+            Assert.Throws<AddDTMInstanceDataRecordException>(() => instanceData.AddRecord("DTM.xml"));
+            Assert.Throws<Exceptions.KeyNotFoundException>(() => instanceData["x"]);
+            Assert.Throws<Exceptions.IndexOutOfRangeException>(() => instanceData[2]);
+            Assert.Throws<RemoveDTMInstanceDataRecordException>(() => instanceData.RemoveRecord("x"));
+
+            instanceData.RemoveRecord("DTM.xml");
+            Assert.Equal(1, instanceData.Count());
+        }
+
+        [Fact]
+        public void TopologyNodesAreAddedFoundAndRemovedWithTheirData()
+        {
+            var table = this.CreateRecord().TopologyTable;
+            var node = table.Add("n2");
+            table.Add("n1");
+
+            Assert.Same(node, table["n2"]);
+            Assert.Same(node, table[1]);
+            Assert.Throws<AddTopologyRecordException>(() => table.Add("n1"));
+            Assert.Throws<Exceptions.KeyNotFoundException>(() => table["x"]);
+            Assert.Throws<Exceptions.IndexOutOfRangeException>(() => table[2]);
+            Assert.Throws<RemoveTopologyRecordException>(() => table.Remove("x"));
+
+            Assert.Throws<DataRecordNotLockedException>(() => node.SaveEngineeringData(new byte[] { 1 }));
+            Assert.Throws<DataRecordNotLockedException>(() => node.SaveCustomAttributes("<node/>"));
+            this.Lock(node);
+            node.SaveEngineeringData(new byte[] { 3 });
+            node.SaveCustomAttributes("<node/>");
+            Assert.Equal(new byte[] { 3 }, node.LoadEngineeringData());
+            Assert.Equal("<node/>", node.LoadCustomAttributes());
+
+            Assert.Throws<RemoveLockedRecordException>(() => table.Remove("n2"));
+            node.Unlock();
+            table.Remove("n2");
+            Assert.Equal(1, table.Count());
+        }
+    }
+}
