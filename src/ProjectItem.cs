@@ -350,9 +350,9 @@ namespace SydaRio.FdtContainer.DbAdapter
                 // whenever the project is already opened, even if the open is then allowed.
                 competitiveUsers = _records.Select(r => r.User).ToArray();
 
-                // Example: user A has the project open readonly. B asking for readonly passes both
-                // checks and gets true. B asking for RW fails the next-but-one check because a
-                // record exists. Only the first RW record's user is compared.
+                // Example: user A has the project open readonly. B asking for readonly or for RW
+                // passes both checks and gets true. Once B holds it RW, A asking for anything fails
+                // the next check, and B asking for RW again fails the one after it.
                 List<ProjectRecord2> rwRecords = _records.Where(r => r.AccessMode == DataAccessModeEnum.RW).ToList();
 
                 // a rw record exists, and the users are not the same one.
@@ -362,10 +362,8 @@ namespace SydaRio.FdtContainer.DbAdapter
                 }
 
                 // a rw record is opening and the access mode is about to be rw
-                if (accessMode == DataAccessModeEnum.RW && _records.Count != 0)
+                if (accessMode == DataAccessModeEnum.RW && rwRecords.Count != 0)
                 {
-                    // Any read/write request on an already opened project is refused, even from
-                    // the user who already holds it.
                     return false;
                 }
 
