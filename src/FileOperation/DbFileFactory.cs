@@ -16,7 +16,7 @@ namespace SydaRio.FdtContainer.DbAdapter.FileOperation
                 }
                 throw new ArgumentException("path");
             }
-            return new LocalDbFile(path);
+            return IsInLocalDrive(path) ? (IDbFile)new LocalDbFile(path) : new RemoteDbFile(path);
         }
 
         private static bool IsInLocalDrive(string path)
