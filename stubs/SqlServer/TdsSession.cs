@@ -181,26 +181,34 @@ namespace SqlServer
             request.SkipAllHeaders();
             var requestType = request.UShort();
             var descriptor = BitConverter.GetBytes(_transactionCount);
-            string error = null;
+            string error;
             switch (requestType)
             {
                 case 5:
                     error = _database.RunTransactionStatement("BEGIN");
-                    descriptor = BitConverter.GetBytes(++_transactionCount);
-                    response.EnvChange(8, w =>
+                    if (error == null)
                     {
-                        w.BVarByte(descriptor);
-                        w.Byte(0);
-                    });
+                        descriptor = BitConverter.GetBytes(++_transactionCount);
+                        response.EnvChange(8, w =>
+                        {
+                            w.BVarByte(descriptor);
+                            w.Byte(0);
+                        });
+                    }
+
                     break;
                 case 7:
                 case 8:
                     error = _database.RunTransactionStatement(requestType == 7 ? "COMMIT" : "ROLLBACK");
-                    response.EnvChange((byte)(requestType == 7 ? 9 : 10), w =>
+                    if (error == null)
                     {
-                        w.Byte(0);
-                        w.BVarByte(descriptor);
-                    });
+                        response.EnvChange((byte)(requestType == 7 ? 9 : 10), w =>
+                        {
+                            w.Byte(0);
+                            w.BVarByte(descriptor);
+                        });
+                    }
+
                     break;
                 default:
                     error = "Unsupported transaction request " + requestType + ".";

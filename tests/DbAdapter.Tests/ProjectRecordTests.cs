@@ -5,6 +5,7 @@ namespace SydaRio.FdtContainer.DbAdapter.Tests
     using System.Text;
     using OEMFDTContainer.Runtime;
     using OEMFDTContainer.Runtime.Callbacks;
+    using OEMFDTContainer.Runtime.Callbacks.Exceptions;
     using SydaRio.FdtContainer.DbAdapter.Exceptions;
     using Xunit;
 
@@ -22,10 +23,18 @@ namespace SydaRio.FdtContainer.DbAdapter.Tests
             return adapter.CreateNewProjectRecord("Plant", _user);
         }
 
-        private void Lock(IDBRecord2 record)
+        [Fact]
+        public void ProjectNamesMustBeGivenNewAndKnown()
         {
-            UserInformation lockedBy;
-            Assert.True(record.Lock(_user, out lockedBy));
+            IDBAdapter2 adapter = new DBAdapter2("catalog/catalog.xml");
+            adapter.CreateNewProjectRecord("Plant", _user);
+
+            Assert.Throws<ArgumentException>(() => adapter.CreateNewProjectRecord(string.Empty, _user));
+            Assert.Throws<ArgumentNullException>(() => adapter.CreateNewProjectRecord(null, _user));
+            Assert.Throws<ProjectAlreadyExistException>(() => adapter.CreateNewProjectRecord("Plant", _user));
+            Assert.Throws<ProjectNotExistException>(() => adapter.DeleteProjectRecord("Other"));
+            UserInformation[] competitors;
+            Assert.Throws<ProjectNotExistException>(() => adapter.GetProjectRecord("Plant", _user, DataAccessModeEnum.Readonly, out competitors));
         }
 
         [Fact]
@@ -40,7 +49,7 @@ namespace SydaRio.FdtContainer.DbAdapter.Tests
             Assert.Throws<DataRecordNotLockedException>(() => record.SaveEngineeringData(new byte[] { 1 }));
             Assert.Throws<DataRecordNotLockedException>(() => record.SaveCustomAttributes("<a/>"));
 
-            this.Lock(record);
+            TestHost.Lock(record, _user);
             record.SaveEngineeringData(Encoding.UTF8.GetBytes("data"));
             record.SaveCustomAttributes("<attributes/>");
             record.TriggerDataChangedEvent("what", "why");
@@ -57,7 +66,7 @@ namespace SydaRio.FdtContainer.DbAdapter.Tests
             var record = this.CreateRecord();
             Assert.Throws<UnlockRecordException>(() => record.Unlock());
 
-            this.Lock(record);
+            TestHost.Lock(record, _user);
             UserInformation lockedBy;
             Assert.False(record.Lock(_other, out lockedBy));
             Assert.Same(_user, lockedBy);
@@ -83,7 +92,7 @@ namespace SydaRio.FdtContainer.DbAdapter.Tests
 
             Assert.Throws<DataRecordNotLockedException>(() => first.SaveEngineeringData(new byte[] { 1 }));
             Assert.Throws<DataRecordNotLockedException>(() => first.SaveCustomAttributes("<dtm/>"));
-            this.Lock(first);
+            TestHost.Lock(first, _user);
             first.SaveEngineeringData(new byte[] { 1, 2 });
             first.SaveCustomAttributes("<dtm/>");
             Assert.Equal(new byte[] { 1, 2 }, first.LoadEngineeringData());
@@ -117,7 +126,7 @@ namespace SydaRio.FdtContainer.DbAdapter.Tests
             Assert.Throws<DataRecordNotLockedException>(() => instanceData.FormatId = formatId);
             Assert.Throws<DataRecordNotLockedException>(() => instanceData.AddRecord("DTM.xml"));
 
-            this.Lock(instanceData);
+            TestHost.Lock(instanceData, _user);
             instanceData.FormatId = formatId;
             var record = instanceData.AddRecord("DTM.xml");
             record.WriteData(new byte[] { 7, 8 });
@@ -155,7 +164,7 @@ namespace SydaRio.FdtContainer.DbAdapter.Tests
 
             Assert.Throws<DataRecordNotLockedException>(() => node.SaveEngineeringData(new byte[] { 1 }));
             Assert.Throws<DataRecordNotLockedException>(() => node.SaveCustomAttributes("<node/>"));
-            this.Lock(node);
+            TestHost.Lock(node, _user);
             node.SaveEngineeringData(new byte[] { 3 });
             node.SaveCustomAttributes("<node/>");
             Assert.Equal(new byte[] { 3 }, node.LoadEngineeringData());
