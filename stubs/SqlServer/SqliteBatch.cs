@@ -91,8 +91,11 @@ namespace SqlServer
             {
                 try
                 {
+                    // A result is written whole or not at all.
                     long rowCount;
-                    var command = this.ExecuteStatement(Translate(statements[i]), parameters, response, out rowCount);
+                    var result = new TdsWriter();
+                    var command = this.ExecuteStatement(Translate(statements[i]), parameters, result, out rowCount);
+                    response.Bytes(result.ToArray());
                     var more = inProcedure || i < statements.Count - 1 ? TdsWriter.DoneMore : (ushort)0;
                     response.Done(doneToken, (ushort)(more | TdsWriter.DoneCount), command, rowCount);
                 }
