@@ -377,8 +377,8 @@ namespace SqlServer
             }
 
             /// <summary>
-            /// A parameter's type and value: uniqueidentifier as its 16 bytes, int as long,
-            /// nvarchar as string, varbinary as bytes; null as DBNull.
+            /// A parameter's type and value: uniqueidentifier as its 16 bytes, int and bigint as int
+            /// and long, nvarchar as string, varbinary as bytes; null as DBNull.
             /// </summary>
             public object TypedValue()
             {
