@@ -202,6 +202,11 @@ namespace SydaRio.FdtContainer.DbAdapter
 
             if (result)
                 _projects.Open(_databaseFile.DbConnection);
+            else
+            {
+                CloseDbConnection();
+                FileName = null;
+            }
 
 		    return result;
 		}

@@ -48,6 +48,7 @@ namespace SydaRio.FdtContainer.DbAdapter
         
         public void ClearAllBitmaps()
         {
+            _bitmaps.Clear();
             if (!Directory.Exists(_bitmapFolder))
                 return;
 

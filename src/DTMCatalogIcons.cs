@@ -250,11 +250,11 @@ namespace SydaRio.FdtContainer.DbAdapter
                 }
                 catch (System.IO.IOException)
                 {
-                    return null;
+                    throw;
                 }
                 catch (UnauthorizedAccessException)
                 {
-                    return null;
+                    throw;
                 }
             }
 

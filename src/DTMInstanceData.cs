@@ -151,10 +151,9 @@ namespace SydaRio.FdtContainer.DbAdapter
                     throw new RemoveDTMInstanceDataRecordException(DbAdapterResource.RemoveDtmInstanceDataRecordExceptionDtmInstanceRecordDoesNotExist);
                 }
 
-                var lockedTestRecord = _dtmInstanceDataRecords[key] as IDBRecord2;
-                if (lockedTestRecord != null && lockedTestRecord.IsLocked)
+                if (!IsLocked)
                 {
-                    throw new RemoveLockedRecordException(DbAdapterResource.DataRecordNotLockedExceptionCouldNotRemoveDtmInstanceData);
+                    throw new DataRecordNotLockedException(DbAdapterResource.DataRecordNotLockedExceptionCouldNotRemoveDtmInstanceData);
                 }
 
                 _dtmInstanceDataRecords.Remove(key);
@@ -178,7 +177,10 @@ namespace SydaRio.FdtContainer.DbAdapter
         /// <returns>Value indicating whether a record with the given id exists.</returns>
         public bool DoesInstanceDataExist(string key)
         {
-            return _dtmInstanceDataRecords.ContainsKey(key);
+            lock (((System.Collections.ICollection)_dtmInstanceDataRecords).SyncRoot)
+            {
+                return _dtmInstanceDataRecords.ContainsKey(key);
+            }
         }
 
         #endregion IDTMInstanceData

@@ -133,7 +133,10 @@ namespace SydaRio.FdtContainer.DbAdapter
         /// <returns>Value indicating whether a record with the given id exists.</returns>
         public bool DoesDtmIdExist(string dtmId)
         {
-            return _dtmRecords.ContainsKey(dtmId);
+            lock (((System.Collections.ICollection)_dtmRecords).SyncRoot)
+            {
+                return _dtmRecords.ContainsKey(dtmId);
+            }
         }
 
         #endregion IDtmTable

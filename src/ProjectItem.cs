@@ -142,15 +142,20 @@ namespace SydaRio.FdtContainer.DbAdapter
         /// </remarks>
         public ProjectRecord2 Open(IDataManager dataManager, UserInformation userInformation, DataAccessModeEnum dataAccessMode, out UserInformation[] competitiveUser)
         {
-            // A refusal leaves the record list and state untouched and reports the competing users
-            // through the out parameter.
-            if (!OpenAccessValid(userInformation, dataAccessMode, out competitiveUser))
+            ProjectRecord2 record;
+            lock (_recordsLock)
             {
-                return null;
-            }
+                // A refusal leaves the record list and state untouched and reports the competing
+                // users through the out parameter. Holding the lock keeps another open from
+                // passing the check before this record is added.
+                if (!OpenAccessValid(userInformation, dataAccessMode, out competitiveUser))
+                {
+                    return null;
+                }
 
-            // This adds the record and moves DbOnly to DbAndMemory before any data is loaded.
-            var record = CreateNewRecord(userInformation, dataAccessMode);
+                // This adds the record and moves DbOnly to DbAndMemory before any data is loaded.
+                record = CreateNewRecord(userInformation, dataAccessMode);
+            }
 
             try
             {
@@ -500,12 +505,25 @@ namespace SydaRio.FdtContainer.DbAdapter
         /// <summary>
         /// The temporary record has no user, so it does not make the project opened and
         /// CleanUpTemporaryRecords removes it after a save. Like any record, it still advances the
-        /// state.
+        /// state; a failed load removes and disposes it again, as Open does.
         /// </summary>
         private void CreateTemporaryRecordForSaveAs(IDataManager dataManager)
         {
             var record = CreateNewRecord(null, DataAccessModeEnum.Temp);
-            dataManager.LoadProject(record, true);
+            try
+            {
+                dataManager.LoadProject(record, true);
+            }
+            catch
+            {
+                lock (_recordsLock)
+                {
+                    _records.Remove(record);
+                }
+
+                record.Dispose();
+                throw;
+            }
         }
 
         /// <summary>

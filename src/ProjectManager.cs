@@ -3,9 +3,9 @@
  * create, open, save and delete requests to them with the current data manager. Open must run
  * first: it stores the data manager and loads the project list, and Close drops both. Deleting a
  * project that exists in the database is deferred: the item leaves the name table at once but
- * waits in a pending list until SaveProjects or FlushSingleProject. SaveProjectsAs discards that
- * pending list instead. The name table is guarded by _projectsLock, but item Create and Open calls
- * run after it is released.
+ * waits in a pending list until SaveProjects or FlushSingleProject. SaveProjectsAs, Close and Open
+ * discard that pending list instead, as it belongs to the file that was open. The name table is
+ * guarded by _projectsLock, but item Create and Open calls run after it is released.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -75,6 +75,7 @@ namespace SydaRio.FdtContainer.DbAdapter
             lock (_projectsLock)
             {
                 _projects.Clear();
+                _delayDeleteProjects.Clear();
             }
         }
 
@@ -235,6 +236,7 @@ namespace SydaRio.FdtContainer.DbAdapter
             {
                 // Cleared before loading, so a null project list leaves the manager empty.
                 _projects.Clear();
+                _delayDeleteProjects.Clear();
 
                 var projectIdentities = _dataManager.Projects;
                 if (projectIdentities == null)

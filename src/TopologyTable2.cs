@@ -118,7 +118,10 @@ namespace SydaRio.FdtContainer.DbAdapter
 
         public bool DoesNodeIdExist(string nodeId)
         {
-            return _topologyRecords.ContainsKey(nodeId);
+            lock (((ICollection)_topologyRecords).SyncRoot)
+            {
+                return _topologyRecords.ContainsKey(nodeId);
+            }
         }
 
         #endregion

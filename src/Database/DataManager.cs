@@ -60,7 +60,7 @@ namespace SydaRio.FdtContainer.DbAdapter.Database
                 
                 lock (_dbLock)
                 {
-                    return _projectDatabase.Projects.Select(p => new ProjectIdentity(p.ProjectName, p.ProjectId));
+                    return _projectDatabase.Projects.Select(p => new ProjectIdentity(p.ProjectName, p.ProjectId)).ToList();
                 }
             }
         }
@@ -70,17 +70,21 @@ namespace SydaRio.FdtContainer.DbAdapter.Database
             FileInfo projectFileInfo = new FileInfo(this.ProjectFileName);
             projectFileInfo.Directory.Create();
 
-            Stream fileStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("SydaRio.FdtContainer.DbAdapter.Database.Database.sdf");
-            if (fileStream == null)
+            byte[] data;
+            int dataLength;
+            using (Stream fileStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("SydaRio.FdtContainer.DbAdapter.Database.Database.sdf"))
             {
-                throw new CreateProjectRecordException(DbAdapterResource.CreateProjectRecordExceptionCannotLoadDatabaseFileFromAssembly);
-            }
+                if (fileStream == null)
+                {
+                    throw new CreateProjectRecordException(DbAdapterResource.CreateProjectRecordExceptionCannotLoadDatabaseFileFromAssembly);
+                }
 
-            byte[] data = new byte[fileStream.Length];
-            int dataLength = fileStream.Read(data, 0, (int)fileStream.Length);
-            if (dataLength != fileStream.Length)
-            {
-                throw new CreateProjectRecordException(DbAdapterResource.CreateProjectRecordExceptionLoadedDataLengthDoesNotMatchActualValue);
+                data = new byte[fileStream.Length];
+                dataLength = fileStream.Read(data, 0, (int)fileStream.Length);
+                if (dataLength != fileStream.Length)
+                {
+                    throw new CreateProjectRecordException(DbAdapterResource.CreateProjectRecordExceptionLoadedDataLengthDoesNotMatchActualValue);
+                }
             }
 
             try
@@ -167,8 +171,11 @@ namespace SydaRio.FdtContainer.DbAdapter.Database
             }
             finally
             {
-                this._binaryDataCache = null;
-                this._xmlDataCache = null;
+                lock (_dbLock)
+                {
+                    this._binaryDataCache = null;
+                    this._xmlDataCache = null;
+                }
             }
         }
 
@@ -187,8 +194,11 @@ namespace SydaRio.FdtContainer.DbAdapter.Database
             }
             finally
             {
-                this._binaryDataCache = null;
-                this._xmlDataCache = null;
+                lock (_dbLock)
+                {
+                    this._binaryDataCache = null;
+                    this._xmlDataCache = null;
+                }
             }
         }
 

@@ -106,7 +106,10 @@ namespace SydaRio.FdtContainer.DbAdapter.FileOperation
 
         private void LoadRemoteFileToLocal()
         {
-            File.Copy(_remoteFile, _tempPath, true);
+            using (var localStream = new FileStream(_tempPath, FileMode.Create, FileAccess.Write))
+            {
+                _remoteStream.CopyTo(localStream);
+            }
         }
 
         private void StoreLocalFileToRemote()

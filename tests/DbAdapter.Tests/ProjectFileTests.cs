@@ -1,9 +1,11 @@
 namespace SydaRio.FdtContainer.DbAdapter.Tests
 {
     using System;
+    using System.Data.SqlClient;
     using System.IO;
     using System.Linq;
     using System.Text;
+    using FrameSoft.FrameUtil;
     using OEMFDTContainer.Runtime;
     using OEMFDTContainer.Runtime.Callbacks;
     using OEMFDTContainer.Runtime.Callbacks.Exceptions;
@@ -245,6 +247,39 @@ namespace SydaRio.FdtContainer.DbAdapter.Tests
         }
 
         [Fact]
+        public void AProjectThatFailsToLoadForSaveAsIsNeverSavedHalfLoaded()
+        {
+            var path = Path.Combine(_folder, "damaged.sdf");
+            using (var adapter = TestHost.NewAdapter(_folder))
+            {
+                var record = adapter.CreateNewProjectRecord("A", _user);
+                var dtm = record.DTMTable.Add(DtmId);
+                TestHost.Lock(dtm.InstanceData, _user);
+                dtm.InstanceData.AddRecord("k1").WriteData(new byte[] { 1 });
+                record.Dispose();
+                adapter.SaveAs(path);
+                adapter.Close();
+            }
+
+            // A second instance data row under the same key makes the project's load fail halfway.
+            using (var connection = new SqlConnection(new SqlConnectionStringBuilder(OptionManager.GetInstance().ConnectionString) { AttachDBFilename = path }.ConnectionString))
+            {
+                connection.Open();
+                var command = new SqlCommand("INSERT INTO tblFdt2_DTMInstanceDataTable SELECT [Id], [Key], [Descriptor], @index FROM tblFdt2_DTMInstanceDataTable", connection);
+                command.Parameters.AddWithValue("@index", Guid.NewGuid());
+                command.ExecuteNonQuery();
+            }
+
+            var other = Path.Combine(_folder, "other.sdf");
+            using (var adapter = TestHost.NewAdapter(_folder))
+            {
+                adapter.Open(path, DataAccessModeEnum.RW);
+                Assert.ThrowsAny<ArgumentException>(() => adapter.SaveAs(other));
+                Assert.ThrowsAny<ArgumentException>(() => adapter.SaveAs(other));
+            }
+        }
+
+        [Fact]
         public void ADeletedProjectLeavesTheFileAtTheNextSaveAndItsNameIsFreeAtOnce()
         {
             var path = TestHost.CreateProjectFile(_folder, "A", "B");
@@ -275,6 +310,26 @@ namespace SydaRio.FdtContainer.DbAdapter.Tests
                 adapter.Open(path, DataAccessModeEnum.Readonly);
                 Assert.Equal("new A", TestHost.Text(TestHost.Open(adapter, "A", _user, DataAccessModeEnum.Readonly).LoadEngineeringData()));
             }
+        }
+
+        [Fact]
+        public void ADeleteLeftUnsavedAtCloseDoesNotReachTheNextFile()
+        {
+            var path = TestHost.CreateProjectFile(_folder, "A");
+            var copy = Path.Combine(_folder, "copy.sdf");
+            File.Copy(path, copy);
+            using (var adapter = TestHost.NewAdapter(_folder))
+            {
+                adapter.Open(path, DataAccessModeEnum.RW);
+                adapter.DeleteProjectRecord("A");
+                adapter.Close();
+
+                adapter.Open(copy, DataAccessModeEnum.RW);
+                adapter.Save();
+            }
+
+            Assert.Equal(new[] { "A" }, ProjectsInFile(path));
+            Assert.Equal(new[] { "A" }, ProjectsInFile(copy));
         }
 
         [Fact]

@@ -146,6 +146,9 @@ namespace SydaRio.FdtContainer.DbAdapter.Tests
 
             instanceData.RemoveRecord("DTM.xml");
             Assert.Equal(1, instanceData.Count());
+            instanceData.Unlock();
+            Assert.Throws<DataRecordNotLockedException>(() => instanceData.RemoveRecord("A.bin"));
+            Assert.Equal(1, instanceData.Count());
         }
 
         [Fact]
