@@ -143,7 +143,7 @@ namespace SydaRio.FdtContainer.DbAdapter
         /// Sets the Engineering data used on load without locking checks and resets <see cref="_isDirty"/> to <c>false</c>.
         /// </summary>
         /// <param name="data">The XML data</param>
-        internal void SetEnigneeringDataOnLoad(byte[] data)
+        internal void SetEngineeringDataOnLoad(byte[] data)
         {
             lock (_engineeringDataLock)
             {
@@ -152,7 +152,7 @@ namespace SydaRio.FdtContainer.DbAdapter
             }
         }
 
-        internal byte[] GetEnigneeringDataForSave()
+        internal byte[] GetEngineeringDataForSave()
         {
             return _engineeringData;
         }

@@ -164,7 +164,7 @@ namespace SydaRio.FdtContainer.DbAdapter
         /// <summary>
         /// Used when loading from the database, so it skips the lock check and the change event.
         /// </summary>
-        public void InternalSetEnigneeringData(byte[] data)
+        public void InternalSetEngineeringData(byte[] data)
         {
             lock (_projectDataLock)
             {

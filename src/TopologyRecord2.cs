@@ -103,7 +103,7 @@ namespace SydaRio.FdtContainer.DbAdapter
         /// <summary>
         /// Used when loading from the database, so it skips the lock check and the change event.
         /// </summary>
-        internal void InternalSetEnigneeringData(byte[] data)
+        internal void InternalSetEngineeringData(byte[] data)
         {
             lock (_engineeringDataLock)
             {

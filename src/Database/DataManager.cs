@@ -396,7 +396,7 @@ namespace SydaRio.FdtContainer.DbAdapter.Database
                 if (saveAs || dtmRecord2.IsDirty())
                 {
                     // Save DTM Engineering Data
-                    var dtmEngineeringData = dtmRecord2.GetEnigneeringDataForSave();
+                    var dtmEngineeringData = dtmRecord2.GetEngineeringDataForSave();
                     SaveBinaryData(dtmGuid, dtmEngineeringData, saveAs);
                     var dtmCustomAttribute = dtmRecord2.GetCustomAttributesForSave();
                     SaveXmlData(dtmGuid, dtmCustomAttribute, saveAs);
@@ -644,7 +644,7 @@ namespace SydaRio.FdtContainer.DbAdapter.Database
             {
                 Guid projectId = new Guid(projectRecord2.ProjectID);
                 byte[] data = LoadBinaryData(projectId);
-                projectRecord2.InternalSetEnigneeringData(data);
+                projectRecord2.InternalSetEngineeringData(data);
                 string xmlData = this.LoadXmlData(projectId);
                 projectRecord2.InternalSetCustomAttributes(xmlData);
             }
@@ -661,7 +661,7 @@ namespace SydaRio.FdtContainer.DbAdapter.Database
                     
                     var dtmRecord2 = (DTMRecord2)dtmTable2.Add(dtmGuid.ToString());
                     var engineeringData = LoadBinaryData(dtmGuid);
-                    dtmRecord2.SetEnigneeringDataOnLoad(engineeringData);
+                    dtmRecord2.SetEngineeringDataOnLoad(engineeringData);
                     var xmlData = this.LoadXmlData(dtmGuid);
                     dtmRecord2.SetCustomAttributesOnLoad(xmlData);
 
@@ -716,7 +716,7 @@ namespace SydaRio.FdtContainer.DbAdapter.Database
                 {
                     var record = (TopologyRecord2)topologyTable2.Add(tp.NodeId.ToString());
                     byte[] tpInstanceData = LoadBinaryData(tp.DataIndex);
-                    record.InternalSetEnigneeringData(tpInstanceData);
+                    record.InternalSetEngineeringData(tpInstanceData);
                     //读取公共属性
                     string customData = this.LoadXmlData(tp.DataIndex);
                     record.InternalSetCustomAttributes(customData);
