@@ -114,7 +114,7 @@ namespace SydaRio.FdtContainer.DbAdapter
             {
                 var formatter =
                     new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter
-                        {Binder = new DbAdapterVersionIndepenentDeserializationBinder()};
+                        {Binder = new DbAdapterVersionIndependentDeserializationBinder()};
 
                 try
                 {

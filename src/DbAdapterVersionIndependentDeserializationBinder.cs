@@ -32,18 +32,18 @@ namespace SydaRio.FdtContainer.DbAdapter
     ///
     /// deserializer = new BinaryFormatter();
     /// deserializer.AssemblyFormat = FormatterAssemblyStyle.Simple;
-    /// deserializer.Binder = new DbAdapterVersionIndepenentDeserializationBinder(); // use this Binder to solve type mapping issue of DTM
+    /// deserializer.Binder = new DbAdapterVersionIndependentDeserializationBinder(); // use this Binder to solve type mapping issue of DTM
     /// </remarks>
-    internal sealed class DbAdapterVersionIndepenentDeserializationBinder : SerializationBinder
+    internal sealed class DbAdapterVersionIndependentDeserializationBinder : SerializationBinder
     {
-        private static readonly Assembly CurrentAssemby = Assembly.GetExecutingAssembly();
-        private static readonly string CurrentAssembyName = CurrentAssemby.GetName().Name;
+        private static readonly Assembly CurrentAssembly = Assembly.GetExecutingAssembly();
+        private static readonly string CurrentAssemblyName = CurrentAssembly.GetName().Name;
 
         /// <summary>
         /// The runtime assembly is the one that defines RuntimeFactory.
         /// </summary>
-        private static readonly Assembly RuntimeAssemby = typeof(RuntimeFactory).Assembly;
-        private static readonly string RuntimeAssembyName = RuntimeAssemby.GetName().Name;
+        private static readonly Assembly RuntimeAssembly = typeof(RuntimeFactory).Assembly;
+        private static readonly string RuntimeAssemblyName = RuntimeAssembly.GetName().Name;
 
         /// <summary>
         /// Static initializers run in textual order, so this field must stay declared before
@@ -88,14 +88,14 @@ namespace SydaRio.FdtContainer.DbAdapter
 
             // Assembly.GetType returns null when the name is not found, and that null is returned
             // with no fallback.
-            if (assemblyName.StartsWith(CurrentAssembyName, StringComparison.OrdinalIgnoreCase))
+            if (assemblyName.StartsWith(CurrentAssemblyName, StringComparison.OrdinalIgnoreCase))
             {
-                return CurrentAssemby.GetType(typeName);
+                return CurrentAssembly.GetType(typeName);
             }
 
-            if (assemblyName.StartsWith(RuntimeAssembyName, StringComparison.OrdinalIgnoreCase))
+            if (assemblyName.StartsWith(RuntimeAssemblyName, StringComparison.OrdinalIgnoreCase))
             {
-                return RuntimeAssemby.GetType(typeName);
+                return RuntimeAssembly.GetType(typeName);
             }
 
             // Tested only after both assembly checks and against the type name, so the serialized
