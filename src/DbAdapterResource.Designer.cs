@@ -147,9 +147,9 @@ namespace SydaRio.FdtContainer.DbAdapter {
             }
         }
         
-        internal static string DbAdapte2ExceptionNoFilenameToSaveDataTo {
+        internal static string DbAdapter2ExceptionNoFilenameToSaveDataTo {
             get {
-                return ResourceManager.GetString("DbAdapte2ExceptionNoFilenameToSaveDataTo", resourceCulture);
+                return ResourceManager.GetString("DbAdapter2ExceptionNoFilenameToSaveDataTo", resourceCulture);
             }
         }
         
