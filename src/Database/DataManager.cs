@@ -512,33 +512,33 @@ namespace SydaRio.FdtContainer.DbAdapter.Database
                 for (int i = 0; i < topologyTable2.Count(); i++)
                 {
                     var record = topologyTable2[i];
-                    Topology toAdd;
+                    Topology node;
                     Guid nodeId = new Guid(record.NodeID);
                     var repeatNodeSource = saveAs ? null : topology.Where(t => t.NodeId == nodeId).Where(t => t.ProjectId == projectId).FirstOrDefault();
                     if (repeatNodeSource == null)
                     {
-                        toAdd = new Topology()
+                        node = new Topology()
                         {
                             NodeId = new Guid(record.NodeID),
                             DataIndex = Guid.NewGuid(),
                             ProjectId = projectId,
                         };
 
-                        topology.InsertOnSubmit(toAdd);
+                        topology.InsertOnSubmit(node);
                     }
                     else
                     {
-                        toAdd = repeatNodeSource;
+                        node = repeatNodeSource;
                     }
 
                     if (saveAs || ((TopologyRecord2)record).IsDirty())
                     {
                         //save engineering data
-                        byte[] entity = record.LoadEngineeringData();
-                        SaveBinaryData(toAdd.DataIndex, entity, saveAs);
+                        byte[] engineeringData = record.LoadEngineeringData();
+                        SaveBinaryData(node.DataIndex, engineeringData, saveAs);
                         //save common custom data
                         string customData = record.LoadCustomAttributes();
-                        SaveXmlData(toAdd.DataIndex, customData, saveAs);
+                        SaveXmlData(node.DataIndex, customData, saveAs);
                     }
                 }
             }
@@ -555,7 +555,7 @@ namespace SydaRio.FdtContainer.DbAdapter.Database
                 return;
             }
 
-            int minus = 0;
+            int nextIndex = 0;
             int indexInSource = 0;
 
             foreach (var itemToUpdate in oldData)
@@ -565,7 +565,7 @@ namespace SydaRio.FdtContainer.DbAdapter.Database
                     byte[] newData;
                     indexInSource = GetBinaryDataSegment(data, indexInSource, out newData);
                     itemToUpdate.Data = new Binary(newData);
-                    minus = itemToUpdate.Index + 1;
+                    nextIndex = itemToUpdate.Index + 1;
                 }
                 else
                 {
@@ -581,13 +581,13 @@ namespace SydaRio.FdtContainer.DbAdapter.Database
                 var binaryDataEntity = new BinaryData()
                 {
                     Id = id,
-                    Index = minus,
+                    Index = nextIndex,
                     Data = new Binary(newData),
                     PrimaryKey = Guid.NewGuid()
                 };
 
                 binaryData.InsertOnSubmit(binaryDataEntity);
-                ++minus;
+                ++nextIndex;
             }
         }
 
@@ -602,7 +602,7 @@ namespace SydaRio.FdtContainer.DbAdapter.Database
                 return;
             }
 
-            int minus = 0;
+            int nextIndex = 0;
             int indexInSource = 0;
 
             foreach (var itemToUpdate in oldData)
@@ -612,7 +612,7 @@ namespace SydaRio.FdtContainer.DbAdapter.Database
                     string newData;
                     indexInSource = GetStringDataSegment(data, indexInSource, out newData);
                     itemToUpdate.Data = newData;
-                    minus = itemToUpdate.Index + 1;
+                    nextIndex = itemToUpdate.Index + 1;
                 }
                 else
                 {
@@ -628,13 +628,13 @@ namespace SydaRio.FdtContainer.DbAdapter.Database
                 var xmlDataEntity = new XmlData()
                 {
                     Id = id,
-                    Index = minus,
+                    Index = nextIndex,
                     Data = newData,
                     PrimaryKey = Guid.NewGuid()
                 };
 
                 xmlData.InsertOnSubmit(xmlDataEntity);
-                ++minus;
+                ++nextIndex;
             }
         }
 
@@ -715,8 +715,8 @@ namespace SydaRio.FdtContainer.DbAdapter.Database
                 foreach (var tp in topology)
                 {
                     var record = (TopologyRecord2)topologyTable2.Add(tp.NodeId.ToString());
-                    byte[] tpInstanceData = LoadBinaryData(tp.DataIndex);
-                    record.InternalSetEngineeringData(tpInstanceData);
+                    byte[] engineeringData = LoadBinaryData(tp.DataIndex);
+                    record.InternalSetEngineeringData(engineeringData);
                     //读取公共属性
                     string customData = this.LoadXmlData(tp.DataIndex);
                     record.InternalSetCustomAttributes(customData);
