@@ -250,7 +250,7 @@ namespace SydaRio.FdtContainer.DbAdapter.Database
         #region Private Methods
 
         /// <summary>
-        /// 释放资源，让继续扩展时，子类能添加相应额外的资源释放方法
+        /// Releases the resources; a subclass can extend this to release resources of its own.
         /// </summary>
         protected void DisposeResource()
         {
@@ -717,7 +717,7 @@ namespace SydaRio.FdtContainer.DbAdapter.Database
                     var record = (TopologyRecord2)topologyTable2.Add(tp.NodeId.ToString());
                     byte[] engineeringData = LoadBinaryData(tp.DataIndex);
                     record.InternalSetEngineeringData(engineeringData);
-                    //读取公共属性
+                    //load common custom data
                     string customData = this.LoadXmlData(tp.DataIndex);
                     record.InternalSetCustomAttributes(customData);
                 }
