@@ -11,7 +11,8 @@ namespace SydaRio.FdtContainer.DbAdapter.Tests
     using Xunit;
 
     /// <summary>
-    /// Jobs 13-15: the DTM catalog record, read back by a new adapter on the same catalog location.
+    /// The DTM catalog record (document, icons and bitmaps), read back by a new adapter on the same
+    /// catalog location.
     /// </summary>
     public class DtmCatalogTests
     {

@@ -6,7 +6,7 @@ namespace SydaRio.FdtContainer.DbAdapter.Tests
     using Xunit;
 
     /// <summary>
-    /// The rules of job 4 for opens beside each other, through DBAdapter2.GetProjectRecord.
+    /// The rules for opens of one project beside each other, through DBAdapter2.GetProjectRecord.
     /// </summary>
     public class ProjectAccessTests : IDisposable
     {

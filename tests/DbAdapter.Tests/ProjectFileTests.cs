@@ -13,7 +13,7 @@ namespace SydaRio.FdtContainer.DbAdapter.Tests
     using Xunit;
 
     /// <summary>
-    /// Jobs 1-4, 6, 8-12 and 17 through DBAdapter2, each reading back what was written through a
+    /// Project files through DBAdapter2, each test reading back what was written through a
     /// new adapter on the same file.
     /// </summary>
     public class ProjectFileTests

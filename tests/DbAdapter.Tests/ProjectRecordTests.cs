@@ -10,7 +10,8 @@ namespace SydaRio.FdtContainer.DbAdapter.Tests
     using Xunit;
 
     /// <summary>
-    /// Jobs 5, 6 and 7 on a record from CreateNewProjectRecord, which needs no project file.
+    /// Project data, DTMs and topology nodes on a record from CreateNewProjectRecord, which needs no
+    /// project file.
     /// </summary>
     public class ProjectRecordTests
     {

@@ -7,8 +7,8 @@ namespace SydaRio.FdtContainer.DbAdapter.Tests
     using Xunit;
 
     /// <summary>
-    /// Job 16: a relative path is not on a local fixed drive, so the adapter works on a local copy
-    /// and writes it back on every save.
+    /// Project files off the local drive: a relative path is not on a local fixed drive, so the
+    /// adapter works on a local copy and writes it back on every save.
     /// </summary>
     public class RemoteProjectFileTests
     {
