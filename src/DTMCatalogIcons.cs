@@ -14,7 +14,7 @@ namespace SydaRio.FdtContainer.DbAdapter
     using OEMFDTContainer.Runtime.Exceptions;
 
     /// <summary>
-    /// Used by <see cref="DTMCatalog"/> for saving and loading icons.
+    /// Used by <see cref="DTMCatalogRecord"/> for saving and loading icons.
     /// </summary>
     /// <remarks><para>This class is not thread safe.</para></remarks>
     internal class DTMCatalogIcons
