@@ -236,25 +236,14 @@ namespace SydaRio.FdtContainer.DbAdapter
                     throw new ArgumentException("Filename must be an absolute path.", "filename");
                 }
 
-                try
+                if (!System.IO.File.Exists(filename))
                 {
-                    if (!System.IO.File.Exists(filename))
-                    {
-                        return null;
-                    }
+                    return null;
+                }
 
-                    using (FileStream stream = new FileStream(filename, FileMode.Open, FileAccess.Read))
-                    {
-                        return new Icon(stream);
-                    }
-                }
-                catch (System.IO.IOException)
+                using (FileStream stream = new FileStream(filename, FileMode.Open, FileAccess.Read))
                 {
-                    throw;
-                }
-                catch (UnauthorizedAccessException)
-                {
-                    throw;
+                    return new Icon(stream);
                 }
             }
 
