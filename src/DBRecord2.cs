@@ -1,7 +1,6 @@
 using SydaRio.FdtContainer.DbAdapter.Exceptions;
-using SydaRio.FdtContainer.DbAdapter.FileOperation;
+using OEMFDTContainer.Runtime;
 using OEMFDTContainer.Runtime.Callbacks;
-using OEMFDTContainer.Runtime.Exceptions;
 
 namespace SydaRio.FdtContainer.DbAdapter
 {
@@ -14,7 +13,7 @@ namespace SydaRio.FdtContainer.DbAdapter
 			_userInformation = null;
 		}
 
-        public OEMFDTContainer.Runtime.Callbacks.DBRecordEvents2 Events
+        public DBRecordEvents2 Events
         {
             get
             {
@@ -30,7 +29,7 @@ namespace SydaRio.FdtContainer.DbAdapter
 			}
 		}
 
-		public bool Lock(OEMFDTContainer.Runtime.UserInformation userInformation, out OEMFDTContainer.Runtime.UserInformation lockedByUser)
+		public bool Lock(UserInformation userInformation, out UserInformation lockedByUser)
 		{
 			lockedByUser = _userInformation;
 			var result = false;
@@ -65,7 +64,7 @@ namespace SydaRio.FdtContainer.DbAdapter
 			_events2.OnDataChanged(this, _userInformation, string.Empty, string.Empty);
 		}
 
-		private readonly OEMFDTContainer.Runtime.Callbacks.DBRecordEvents2 _events2;
-		private OEMFDTContainer.Runtime.UserInformation _userInformation;
+		private readonly DBRecordEvents2 _events2;
+		private UserInformation _userInformation;
 	}
 }
