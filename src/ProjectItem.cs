@@ -195,8 +195,8 @@ namespace SydaRio.FdtContainer.DbAdapter
                     // The save record is the single non-readonly record, either read/write or
                     // temporary. With only readonly sessions open it is null, and a temporary
                     // record is loaded instead.
-                    ProjectRecord2 mr = GetTheSaveRecord();
-                    if (mr == null)
+                    ProjectRecord2 saveRecord = GetTheSaveRecord();
+                    if (saveRecord == null)
                     {
                         // loaded a exist project, but has not opened yet, load a temp record
                         CreateTemporaryRecordForSaveAs(dataManager);
@@ -204,7 +204,7 @@ namespace SydaRio.FdtContainer.DbAdapter
                     else
                     {
                         // opened.
-                        dataManager.LoadAllProjectData(mr);
+                        dataManager.LoadAllProjectData(saveRecord);
                     }
 
                     break;
